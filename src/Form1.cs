@@ -129,7 +129,7 @@ namespace VirtualTransparency
 				myInk.EraserMode = Microsoft.Ink.InkOverlayEraserMode.PointErase;
 				myInk.EditingMode = Microsoft.Ink.InkOverlayEditingMode.Delete;
 			}
-			else if(!menuContext1Eraser.Checked)
+			else if(!menuContext1Eraser.Checked && !menuContext1EraseStrokes.Checked)
 			{
 				inkCursor = pencilCursor;
 				myInk.Cursor = inkCursor;
@@ -148,8 +148,8 @@ namespace VirtualTransparency
 
 			// Both cursor files must sit next to the executable; a missing file throws here and
 			// the form never opens.
-			pencilCursor = new System.Windows.Forms.Cursor(Application.StartupPath + "\\Pencil.cur");
-			eraserCursor = new System.Windows.Forms.Cursor(Application.StartupPath + "\\Eraser.cur");
+			pencilCursor = new System.Windows.Forms.Cursor(System.IO.Path.Combine(Application.StartupPath, "Pencil.cur"));
+			eraserCursor = new System.Windows.Forms.Cursor(System.IO.Path.Combine(Application.StartupPath, "Eraser.cur"));
 			inkCursor = pencilCursor;
 
 			// The overlay is attached to pictureBox1, not the form, so ink is collected and drawn
@@ -379,6 +379,7 @@ namespace VirtualTransparency
 			// 
 			// pictureBox2
 			// 
+			this.pictureBox2.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
 			this.pictureBox2.BackColor = System.Drawing.Color.FromArgb(128, 128, 255);
 			this.pictureBox2.Location = new System.Drawing.Point(328, 256);
 			this.pictureBox2.Name = "pictureBox2";
@@ -494,7 +495,7 @@ namespace VirtualTransparency
 			RegisterHotKey(this.Handle, 1027, KeyModifiers.Alt | KeyModifiers.Control,Keys.V).ToString();
 
 			//load the virtual transparency image
-			this.pictureBox2.Image = Image.FromFile(Application.StartupPath + "\\VTbrand.bmp");
+			this.pictureBox2.Image = Image.FromFile(System.IO.Path.Combine(Application.StartupPath, "VTbrand.bmp"));
 			// The logo box takes the image size and sits 10 pixels in from the bottom-right
 			// corner; its back colour is the transparency key so the box background is
 			// see-through.

@@ -33,7 +33,7 @@ namespace VirtualTransparency
 			myInk = new InkCollector(Handle);
 
 			//load the virtual transparency image
-			this.pictureBox1.Image = Image.FromFile(Application.StartupPath + "\\VTbrand.bmp");
+			this.pictureBox1.Image = Image.FromFile(System.IO.Path.Combine(Application.StartupPath, "VTbrand.bmp"));
 			this.pictureBox1.Width = pictureBox1.Image.Width;
 			this.pictureBox1.Height = pictureBox1.Image.Height;
 			this.pictureBox1.Top = this.Height - this.pictureBox1.Height - 10;
@@ -68,6 +68,7 @@ namespace VirtualTransparency
 			// 
 			// pictureBox1
 			// 
+			this.pictureBox1.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
 			this.pictureBox1.Location = new System.Drawing.Point(104, 112);
 			this.pictureBox1.Name = "pictureBox1";
 			this.pictureBox1.TabIndex = 0;
