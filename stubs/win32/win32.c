@@ -33,7 +33,7 @@ int GdipReleaseDC(void *graphics, void *hdc);
 /* one connection of our own, used under the lock from the program's thread and the hotkey thread */
 static Display *display;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
-static int redirected;
+static int redirected, repaint;
 
 struct hotkey
 {
@@ -69,25 +69,57 @@ static Window parent_of(Window w)
 	return parent;
 }
 
+static int wm_state(Window w, long *state)
+{
+	Atom wm_state = XInternAtom(display, "WM_STATE", False), type;
+	int format;
+	unsigned long count, after;
+	unsigned char *data = NULL;
+	if(XGetWindowProperty(display, w, wm_state, 0, 2, False, wm_state, &type, &format, &count, &after, &data) != Success || !data)
+	{
+		return 0;
+	}
+	*state = count ? *(long *) data : 0;
+	XFree(data);
+	return 1;
+}
+
 /* the window the window manager sees as the program's: the one with WM_STATE */
 static Window client_of(Window w, long *state)
 {
-	Atom wm_state = XInternAtom(display, "WM_STATE", False), type;
-	Window root = DefaultRootWindow(display), found;
-	int format;
-	unsigned long count, after;
-	unsigned char *data;
-	for(found = w; found && found != root; found = parent_of(found))
+	Window found;
+	for(found = w; found && found != DefaultRootWindow(display); found = parent_of(found))
 	{
-		if(XGetWindowProperty(display, found, wm_state, 0, 2, False, wm_state, &type, &format, &count, &after, &data) == Success && data)
+		if(wm_state(found, state))
 		{
-			*state = count ? *(long *) data : 0;
-			XFree(data);
 			return found;
 		}
 	}
 	*state = 0;
 	return w;
+}
+
+/* a window manager's frame whose window has already been taken off the screen */
+static int withdrawn(Window frame)
+{
+	Window root, parent, *children = NULL;
+	unsigned int count = 0, i;
+	XWindowAttributes a;
+	long state;
+	int unmapped = 0;
+	XQueryTree(display, frame, &root, &parent, &children, &count);
+	for(i = 0; i < count; i++)
+	{
+		if(wm_state(children[i], &state) && XGetWindowAttributes(display, children[i], &a) && a.map_state != IsViewable)
+		{
+			unmapped = 1;
+		}
+	}
+	if(children)
+	{
+		XFree(children);
+	}
+	return unmapped;
 }
 
 static MonoObject *invoke(MonoObject *target, MonoClass *klass, const char *name, void **args, int count)
@@ -134,18 +166,21 @@ static void open_forms(Window *layered, int *layered_count, Window *shown, int *
 	MonoObject *list = forms ? invoke(forms, NULL, "get_InnerList", NULL, 0) : NULL, *form;
 	int i, n = list ? *(int *) mono_object_unbox(invoke(list, NULL, "get_Count", NULL, 0)) : 0;
 	Window handle;
+	int layered_form, shown_form;
 	*layered_count = *shown_count = 0;
 	for(i = 0; i < n && *layered_count < MAX_WINDOWS && *shown_count < MAX_WINDOWS; i++)
 	{
 		void *args[] = { &i };
 		form = invoke(list, NULL, "get_Item", args, 1);
 		handle = (Window) *(void **) mono_object_unbox(invoke(form, NULL, "get_Handle", NULL, 0));
+		layered_form = get_bool(form, "get_AllowTransparency");
+		shown_form = get_bool(form, "get_Visible");
 		pthread_mutex_lock(&lock);
-		if(get_bool(form, "get_AllowTransparency"))
+		if(layered_form)
 		{
 			layered[(*layered_count)++] = top_level(handle);
 		}
-		else if(get_bool(form, "get_Visible"))
+		else if(shown_form)
 		{
 			shown[(*shown_count)++] = top_level(handle);
 		}
@@ -154,48 +189,68 @@ static void open_forms(Window *layered, int *layered_count, Window *shown, int *
 }
 
 /*
- * Windows shows and sizes a window at once, while X's window manager maps and maximizes it
- * later: the program's messages are pumped until its shown forms have stood still for 100 ms,
- * so that they are painted where they stay.
+ * Windows shows, hides and sizes a window at once, while X's window manager does it later: the
+ * copy waits until the windows on the screen have stood still for 100 ms. When the program has
+ * shown a form that is not layered since the last copy, its messages are pumped meanwhile, so
+ * that the form is painted where it stays.
  */
 static void settle(void)
 {
-	static int settling;
-	Window layered[MAX_WINDOWS], shown[MAX_WINDOWS];
-	int layered_count, shown_count, round, quiet = 0, i;
+	static int settling, seen_count;
+	static Window seen[MAX_WINDOWS];
+	MonoImage *image = mono_image_loaded("System.Windows.Forms");
+	Window layered[MAX_WINDOWS], shown[MAX_WINDOWS], root, parent, *children;
+	int layered_count, shown_count = 0, round, quiet = 0, pumping = repaint, i, j;
+	unsigned int count;
 	unsigned long place, last = 0;
 	XWindowAttributes a;
-	if(settling)
+	if(settling || !image)
 	{
 		return;
 	}
 	settling = 1;
+	/* once redirected, the windows repaint their own content: the program's too */
+	repaint = 0;
+	/* a round trip on the program's own connection: X then has all the program asked of it */
+	invoke(NULL, mono_class_from_name(image, "System.Windows.Forms", "Cursor"), "get_Position", NULL, 0);
 	for(round = 0; round < 100 && quiet < 5; round++)
 	{
-		/* this also sends X the requests the program has not sent yet */
-		invoke(NULL, application(), "DoEvents", NULL, 0);
 		open_forms(layered, &layered_count, shown, &shown_count);
-		if(!shown_count)
-		{
-			break;
-		}
 		place = 1;
 		pthread_mutex_lock(&lock);
-		for(i = 0; i < shown_count && place; i++)
+		for(i = 0; i < shown_count; i++)
 		{
-			if(XGetWindowAttributes(display, shown[i], &a) && a.map_state == IsViewable)
+			for(j = 0; j < seen_count && seen[j] != shown[i]; j++)
 			{
-				place = ((place * 31 + a.x) * 31 + a.y) * 31 * 31 + a.width * 31 + a.height;
 			}
-			else
+			pumping |= j == seen_count;
+		}
+		children = NULL;
+		count = 0;
+		XQueryTree(display, DefaultRootWindow(display), &root, &parent, &children, &count);
+		for(i = 0; i < (int) count; i++)
+		{
+			if(XGetWindowAttributes(display, children[i], &a) && a.map_state == IsViewable)
 			{
-				place = 0;
+				place = (((place * 31 + children[i]) * 31 + a.x) * 31 + a.y) * 31 * 31 + a.width * 31 + a.height;
 			}
 		}
+		if(children)
+		{
+			XFree(children);
+		}
 		pthread_mutex_unlock(&lock);
-		quiet = place && place == last ? quiet + 1 : 0;
+		quiet = place == last ? quiet + 1 : 0;
 		last = place;
+		if(pumping)
+		{
+			invoke(NULL, application(), "DoEvents", NULL, 0);
+		}
 		usleep(20000);
+	}
+	for(seen_count = 0; seen_count < shown_count; seen_count++)
+	{
+		seen[seen_count] = shown[seen_count];
 	}
 	settling = 0;
 }
@@ -209,7 +264,7 @@ void *CreateDC(const char *driver, const char *device, const char *output, void 
 		/* every top-level window keeps its own content, even where another covers it */
 		XCompositeRedirectSubwindows(display, DefaultRootWindow(display), CompositeRedirectAutomatic);
 		XSync(display, False);
-		redirected = 1;
+		redirected = repaint = 1;
 	}
 	pthread_mutex_unlock(&lock);
 	if(display && GdipCreateBitmapFromScan0(1, 1, 0, PixelFormat32bppARGB, NULL, &bitmap) == 0)
@@ -250,7 +305,7 @@ BOOL BitBlt(void *dest, int x, int y, int width, int height, void *src, int sx, 
 		for(j = 0; j < layered_count && layered[j] != children[i]; j++)
 		{
 		}
-		if(j < layered_count || !XGetWindowAttributes(display, children[i], &a) || a.map_state != IsViewable)
+		if(j < layered_count || !XGetWindowAttributes(display, children[i], &a) || a.map_state != IsViewable || withdrawn(children[i]))
 		{
 			continue;
 		}

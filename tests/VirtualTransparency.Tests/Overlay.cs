@@ -23,7 +23,7 @@ namespace VirtualTransparency.Tests
 
 		public Overlay()
 		{
-			ManualResetEvent created = new ManualResetEvent(false);
+			ManualResetEvent shown = new ManualResetEvent(false);
 			Thread = new Thread(() =>
 			{
 				Desktop = new Form();
@@ -32,14 +32,29 @@ namespace VirtualTransparency.Tests
 				Desktop.BackColor = Color.White;
 				Desktop.Show();
 				Form = new Form1();
-				created.Set();
+				Form.Shown += (sender, e) => shown.Set();
+				//the About dialog at the start is answered from the overlay's own thread
+				System.Windows.Forms.Timer about = new System.Windows.Forms.Timer();
+				about.Tick += (sender, e) =>
+				{
+					foreach(Form form in new ArrayList(Application.OpenForms))
+					{
+						if(form is Form3 && form.Visible)
+						{
+							about.Stop();
+							Find<Button>(form, "OK").PerformClick();
+						}
+					}
+				};
+				about.Start();
 				Application.Run(Form);
 			});
-			Thread.SetApartmentState(ApartmentState.STA);
 			Thread.Start();
-			created.WaitOne();
-			Answer("About...", "OK");
-			WaitFor(() => Do(() => Get<PictureBox>("pictureBox1").Image != null && Form.WindowState == FormWindowState.Maximized));
+			if(!shown.WaitOne(15000))
+			{
+				throw new TimeoutException("the overlay was not shown");
+			}
+			WaitFor(() => Do(() => Form.Bounds == Screen.PrimaryScreen.Bounds));
 		}
 
 		public T Get<T>(string field)
@@ -70,12 +85,28 @@ namespace VirtualTransparency.Tests
 		}
 
 		/// <summary>
-		/// Chooses a context menu item; a dialog it opens is left for Answer.
+		/// Chooses a context menu item, and waits for its work to end or for the dialog it opens.
 		/// </summary>
 		public void Click(string item)
 		{
-			Desktop.BeginInvoke((Action) (() => Get<MenuItem>(item).PerformClick()));
-			Do(() => { });
+			IAsyncResult click = Desktop.BeginInvoke((Action) (() => Get<MenuItem>(item).PerformClick()));
+			WaitFor(() => click.IsCompleted || Do(() => Modal() != null));
+			if(click.IsCompleted)
+			{
+				Desktop.EndInvoke(click);
+			}
+		}
+
+		static Form Modal()
+		{
+			foreach(Form form in new ArrayList(Application.OpenForms))
+			{
+				if(form.Modal)
+				{
+					return form;
+				}
+			}
+			return null;
 		}
 
 		public static void Xdotool(string arguments)
@@ -84,13 +115,24 @@ namespace VirtualTransparency.Tests
 		}
 
 		/// <summary>
-		/// Sends keys to the overlay, as made active by its user.
+		/// Makes the overlay the active window, to take keys; activation takes a new screenshot.
 		/// </summary>
-		public void Key(string keys)
+		public void Activate()
 		{
 			Do(() => Form.Activate());
-			Thread.Sleep(300);
+			Thread.Sleep(500);
+			Do(() => Application.DoEvents());
+		}
+
+		public void Key(string keys)
+		{
+			Activate();
 			Xdotool("key " + keys);
+		}
+
+		public Image Screenshot()
+		{
+			return Do(() => Get<PictureBox>("pictureBox1").Image);
 		}
 
 		/// <summary>
@@ -124,27 +166,52 @@ namespace VirtualTransparency.Tests
 		}
 
 		/// <summary>
-		/// Waits for a shown form whose title ends in title, lets fill work on it, then clicks
-		/// its button.
+		/// Waits for a modal form whose title ends in title, shown for a while: a dialog answered
+		/// while it is still being shown does not close.
+		/// </summary>
+		public Form Dialog(string title)
+		{
+			Form dialog = null;
+			Func<Form> find = () => Do(() =>
+			{
+				Form modal = Modal();
+				return modal != null && modal.Visible && modal.Text.EndsWith(title) ? modal : null;
+			});
+			WaitFor(() =>
+			{
+				dialog = find();
+				Thread.Sleep(300);
+				return dialog != null && find() == dialog;
+			});
+			return dialog;
+		}
+
+		/// <summary>
+		/// Waits for the dialog, lets fill work on it, then clicks its button.
 		/// </summary>
 		public void Answer(string title, string button, Action<Form> fill = null)
 		{
-			WaitFor(() => Do(() =>
+			Form dialog = Dialog(title);
+			Do(() =>
 			{
-				foreach(Form form in new ArrayList(Application.OpenForms))
+				if(fill != null)
 				{
-					if(form.Visible && form.Text.EndsWith(title))
-					{
-						if(fill != null)
-						{
-							fill(form);
-						}
-						Find<Button>(form, button).PerformClick();
-						return true;
-					}
+					fill(dialog);
 				}
-				return false;
-			}));
+				Find<Button>(dialog, button).PerformClick();
+			});
+			WaitFor(() =>
+			{
+				try
+				{
+					return !Thread.IsAlive || Do(() => !dialog.Modal);
+				}
+				catch(InvalidOperationException)
+				{
+					//the overlay's loop has ended with its windows
+					return true;
+				}
+			});
 		}
 
 		public static T Find<T>(Control parent, string text) where T : Control
@@ -157,6 +224,15 @@ namespace VirtualTransparency.Tests
 				}
 			}
 			return null;
+		}
+
+		/// <summary>
+		/// The pixel has the colour, give or take what a GIF's palette changes.
+		/// </summary>
+		public static void AssertColor(Color expected, Image image, int x, int y)
+		{
+			Color actual = new Bitmap(image).GetPixel(x, y);
+			Xunit.Assert.True(Math.Abs(actual.R - expected.R) <= 16 && Math.Abs(actual.G - expected.G) <= 16 && Math.Abs(actual.B - expected.B) <= 16, "expected " + expected + " at " + x + ", " + y + ", found " + actual);
 		}
 
 		public static void WaitFor(Func<bool> condition)
@@ -172,17 +248,28 @@ namespace VirtualTransparency.Tests
 			}
 		}
 
+		/// <summary>
+		/// Closes the overlay; a close taken in by a screenshot's wait can leave the loop running,
+		/// so the thread is asked to end as well.
+		/// </summary>
 		public void Dispose()
 		{
-			if(Thread.IsAlive)
+			for(int i = 0; i < 3 && Thread.IsAlive; i++)
 			{
-				Desktop.BeginInvoke((Action) (() =>
+				try
 				{
-					Desktop.Close();
-					Form.Close();
-				}));
+					Desktop.BeginInvoke((Action) (() =>
+					{
+						Desktop.Close();
+						Form.Close();
+						Application.ExitThread();
+					}));
+				}
+				catch(InvalidOperationException)
+				{
+				}
+				Thread.Join(5000);
 			}
-			Thread.Join(15000);
 		}
 	}
 }
