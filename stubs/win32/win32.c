@@ -143,10 +143,10 @@ static Window top_level(Window w)
 	return w;
 }
 
-static MonoClass *application(void)
+static MonoClass *forms_class(const char *name)
 {
 	MonoImage *image = mono_image_loaded("System.Windows.Forms");
-	return image ? mono_class_from_name(image, "System.Windows.Forms", "Application") : NULL;
+	return image ? mono_class_from_name(image, "System.Windows.Forms", name) : NULL;
 }
 
 static int get_bool(MonoObject *target, const char *name)
@@ -161,7 +161,7 @@ static int get_bool(MonoObject *target, const char *name)
  */
 static void open_forms(Window *layered, int *layered_count, Window *shown, int *shown_count)
 {
-	MonoClass *klass = application();
+	MonoClass *klass = forms_class("Application");
 	MonoObject *forms = klass ? invoke(NULL, klass, "get_OpenForms", NULL, 0) : NULL;
 	MonoObject *list = forms ? invoke(forms, NULL, "get_InnerList", NULL, 0) : NULL, *form;
 	int i, n = list ? *(int *) mono_object_unbox(invoke(list, NULL, "get_Count", NULL, 0)) : 0;
@@ -198,13 +198,13 @@ static void settle(void)
 {
 	static int settling, seen_count;
 	static Window seen[MAX_WINDOWS];
-	MonoImage *image = mono_image_loaded("System.Windows.Forms");
+	MonoClass *cursor = forms_class("Cursor");
 	Window layered[MAX_WINDOWS], shown[MAX_WINDOWS], root, parent, *children;
 	int layered_count, shown_count = 0, round, quiet = 0, pumping = repaint, i, j;
 	unsigned int count;
 	unsigned long place, last = 0;
 	XWindowAttributes a;
-	if(settling || !image)
+	if(settling || !cursor)
 	{
 		return;
 	}
@@ -212,7 +212,7 @@ static void settle(void)
 	/* once redirected, the windows repaint their own content: the program's too */
 	repaint = 0;
 	/* a round trip on the program's own connection: X then has all the program asked of it */
-	invoke(NULL, mono_class_from_name(image, "System.Windows.Forms", "Cursor"), "get_Position", NULL, 0);
+	invoke(NULL, cursor, "get_Position", NULL, 0);
 	for(round = 0; round < 100 && quiet < 5; round++)
 	{
 		open_forms(layered, &layered_count, shown, &shown_count);
@@ -244,7 +244,7 @@ static void settle(void)
 		last = place;
 		if(pumping)
 		{
-			invoke(NULL, application(), "DoEvents", NULL, 0);
+			invoke(NULL, forms_class("Application"), "DoEvents", NULL, 0);
 		}
 		usleep(20000);
 	}
