@@ -49,6 +49,8 @@ namespace VirtualTransparency
         static extern bool BitBlt(IntPtr hdcDest, int nXDest, int nYDest, int nWidth, int nHeight, IntPtr hdcSrc, int nXSrc, int nYSrc, int dwRop); 
 	    [DllImport("gdi32.dll")]
 		static extern IntPtr CreateDC(string lpszDriver, string lpszDevice,string lpszOutput,IntPtr  lpInitData);
+		[DllImport("gdi32.dll")]
+		static extern bool DeleteDC(IntPtr hdc);
 
 		//functions tp put app to foreground in the case that the app is already running
 		[DllImport("user32.dll")]
@@ -116,8 +118,8 @@ namespace VirtualTransparency
 
 		/// <summary>
 		/// Runs while the pen hovers, so flipping to the tail end switches to the point eraser
-		/// before contact. Returning upright restores ink only when the Eraser menu item is
-		/// unchecked, so a chosen eraser stays in place.
+		/// before contact. Returning upright restores ink only when neither eraser menu item is
+		/// checked, so a chosen eraser stays in place.
 		/// </summary>
 		private void myInkNewInAirPackets(object sender, InkCollectorNewInAirPacketsEventArgs e)
 		{
@@ -535,8 +537,8 @@ namespace VirtualTransparency
 		/// </summary>
 		private void RefreshScreenShotWin2k()
 		{
-			IntPtr hScreenDC = CreateDC(null,Screen.PrimaryScreen.DeviceName,null,IntPtr.Zero);
-			Graphics graphics1 = Graphics.FromHdc(hScreenDC);
+			IntPtr hDisplayDC = CreateDC(null,Screen.PrimaryScreen.DeviceName,null,IntPtr.Zero);
+			Graphics graphics1 = Graphics.FromHdc(hDisplayDC);
 			
 			// Create a bitmap and a new Graphics object for it.
 			System.Drawing.Image bitmap1;
@@ -548,7 +550,7 @@ namespace VirtualTransparency
 			
 
 			// Get device contexts
-			hScreenDC = graphics1.GetHdc();   
+			IntPtr hScreenDC = graphics1.GetHdc();   
 			IntPtr hImageDC = graphic1.GetHdc(); 
 			
 			// blit the current screen to the picturebox
@@ -557,9 +559,17 @@ namespace VirtualTransparency
 			// Release the device context
 			graphics1.ReleaseHdc(hScreenDC); 
 			graphic1.ReleaseHdc(hImageDC); 
+			graphic1.Dispose();
+			graphics1.Dispose();
+			DeleteDC(hDisplayDC);
 			
-			// Replaces the earlier screenshot on each call; the old image is not disposed here.
+			// Replaces the earlier screenshot on each call and disposes the old image.
+			Image oldImage = pictureBox1.Image;
 			pictureBox1.Image = bitmap1;
+			if(oldImage != null)
+			{
+				oldImage.Dispose();
+			}
 		}
 		/// <summary>
 		/// Re-captures on every activation, so returning to the overlay shows the current desktop
@@ -636,6 +646,7 @@ namespace VirtualTransparency
 
 			//in case we are in hide mode
 			myInk.Enabled = true;
+			myInk.AutoRedraw = true;
 		}
 		private void menuContext1Black_Click(object sender, System.EventArgs e)
 		{
@@ -675,7 +686,10 @@ namespace VirtualTransparency
 		private void menuContext1Custom_Click(object sender, System.EventArgs e)
 		{
 			//do the color picker
-			this.colorDialog1.ShowDialog(this);
+			if(this.colorDialog1.ShowDialog(this) != DialogResult.OK)
+			{
+				return;
+			}
 			
 			//change color, make visible
 			changeInkAndTurnOnInk(this.colorDialog1.Color,0,1);
@@ -781,8 +795,8 @@ namespace VirtualTransparency
 			if(this.saveFileDialog1.ShowDialog(this) == DialogResult.OK)
 			{
 				//have to copy the background into a bitmap
-				IntPtr hScreenDC = CreateDC(null,Screen.PrimaryScreen.DeviceName,null,IntPtr.Zero);
-				Graphics graphics1 = Graphics.FromHdc(hScreenDC);
+				IntPtr hDisplayDC = CreateDC(null,Screen.PrimaryScreen.DeviceName,null,IntPtr.Zero);
+				Graphics graphics1 = Graphics.FromHdc(hDisplayDC);
 			
 				// Create a bitmap and a new Graphics object for it.
 				System.Drawing.Image bitmap1;
@@ -792,7 +806,7 @@ namespace VirtualTransparency
 			
 
 				// Get device contexts
-				hScreenDC = graphics1.GetHdc();   
+				IntPtr hScreenDC = graphics1.GetHdc();   
 				IntPtr hImageDC = graphic1.GetHdc(); 
 			
 				// blit the current screen to the picturebox
@@ -833,8 +847,8 @@ namespace VirtualTransparency
 
 				//now take the second screengrab
 				//have to copy the background into a bitmap
-				IntPtr hScreenDC2 = CreateDC(null,Screen.PrimaryScreen.DeviceName,null,IntPtr.Zero);
-				Graphics graphics2 = Graphics.FromHdc(hScreenDC2);
+				IntPtr hDisplayDC2 = CreateDC(null,Screen.PrimaryScreen.DeviceName,null,IntPtr.Zero);
+				Graphics graphics2 = Graphics.FromHdc(hDisplayDC2);
 			
 				// Create a bitmap and a new Graphics object for it.
 				System.Drawing.Image bitmap2;
@@ -844,7 +858,7 @@ namespace VirtualTransparency
 			
 
 				// Get device contexts
-				hScreenDC2 = graphics2.GetHdc();   
+				IntPtr hScreenDC2 = graphics2.GetHdc();   
 				IntPtr hImageDC2 = graphic2.GetHdc(); 
 			
 				// blit the current screen to the picturebox
@@ -865,6 +879,14 @@ namespace VirtualTransparency
 
 				//clean up
 				myForm.Dispose();
+				graphic1.Dispose();
+				graphics1.Dispose();
+				graphic2.Dispose();
+				graphics2.Dispose();
+				DeleteDC(hDisplayDC);
+				DeleteDC(hDisplayDC2);
+				bitmap1.Dispose();
+				bitmap2.Dispose();
 			
 		
 			}

@@ -52,6 +52,7 @@ namespace VirtualTransparency
 				{
 					components.Dispose();
 				}
+				myInk.Dispose();
 			}
 			base.Dispose( disposing );
 		}

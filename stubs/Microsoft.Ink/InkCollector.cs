@@ -8,9 +8,9 @@ namespace Microsoft.Ink
 {
 	/// <summary>
 	/// Paints the strokes of its Ink in the control's Paint event, over the control's own image,
-	/// while AutoRedraw is true.
+	/// while AutoRedraw is true, until it is disposed.
 	/// </summary>
-	public class InkCollector
+	public class InkCollector : IDisposable
 	{
 		internal Control control;
 		internal float pixelsPerInkUnit;
@@ -47,6 +47,11 @@ namespace Microsoft.Ink
 				autoRedraw = value;
 				control.Invalidate();
 			}
+		}
+
+		public void Dispose()
+		{
+			control.Paint -= new PaintEventHandler(controlPaint);
 		}
 
 		private void controlPaint(object sender, PaintEventArgs e)

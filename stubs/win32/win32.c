@@ -21,6 +21,7 @@ int GdipCreateBitmapFromScan0(int width, int height, int stride, int format, uns
 int GdipGetImageGraphicsContext(void *image, void **graphics);
 int GdipDrawImageRectI(void *graphics, void *image, int x, int y, int width, int height);
 int GdipDisposeImage(void *image);
+int GdipDeleteGraphics(void *graphics);
 int GdipGetDC(void *graphics, void **hdc);
 int GdipReleaseDC(void *graphics, void *hdc);
 
@@ -43,6 +44,14 @@ struct hotkey
 	KeyCode code;
 };
 static struct hotkey hotkeys[MAX_HOTKEYS];
+
+/* a screen DC is the graphics of a 1x1 bitmap of its own, freed with it by DeleteDC */
+struct dc
+{
+	void *graphics, *bitmap;
+	struct dc *next;
+};
+static struct dc *dcs;
 static int hotkey_count;
 static int listening;
 
@@ -258,6 +267,7 @@ static void settle(void)
 void *CreateDC(const char *driver, const char *device, const char *output, void *init)
 {
 	void *bitmap, *graphics = NULL;
+	struct dc *dc;
 	pthread_mutex_lock(&lock);
 	if(open_display() && !redirected)
 	{
@@ -266,12 +276,38 @@ void *CreateDC(const char *driver, const char *device, const char *output, void 
 		XSync(display, False);
 		redirected = repaint = 1;
 	}
-	pthread_mutex_unlock(&lock);
 	if(display && GdipCreateBitmapFromScan0(1, 1, 0, PixelFormat32bppARGB, NULL, &bitmap) == 0)
 	{
 		GdipGetImageGraphicsContext(bitmap, &graphics);
+		if((dc = malloc(sizeof(struct dc))))
+		{
+			dc->graphics = graphics;
+			dc->bitmap = bitmap;
+			dc->next = dcs;
+			dcs = dc;
+		}
 	}
+	pthread_mutex_unlock(&lock);
 	return graphics;
+}
+
+BOOL DeleteDC(void *hdc)
+{
+	struct dc **link, *dc;
+	pthread_mutex_lock(&lock);
+	for(link = &dcs; *link && (*link)->graphics != hdc; link = &(*link)->next)
+	{
+	}
+	dc = *link;
+	if(dc)
+	{
+		*link = dc->next;
+		GdipDeleteGraphics(dc->graphics);
+		GdipDisposeImage(dc->bitmap);
+		free(dc);
+	}
+	pthread_mutex_unlock(&lock);
+	return dc != NULL;
 }
 
 /*

@@ -101,6 +101,14 @@ namespace VirtualTransparency.Tests
 				Bitmap picture = overlay.Picture();
 				Overlay.AssertColor(Color.Black, picture, 300, 300);
 				Overlay.AssertColor(Color.White, picture, 300, 450);
+
+				//a colour chosen while hidden shows the ink again
+				overlay.Click("menuContext1Hide");
+				overlay.Click("menuContext1Blue");
+				overlay.Drag(1, lowerLine);
+				picture = overlay.Picture();
+				Overlay.AssertColor(Color.Black, picture, 300, 300);
+				Overlay.AssertColor(Color.Blue, picture, 300, 450);
 			}
 		}
 

@@ -130,7 +130,19 @@ namespace VirtualTransparency.Tests
 			Xdotool("key " + keys);
 		}
 
-		public Image Screenshot()
+		/// <summary>
+		/// A copy of the screenshot under the ink, made on the overlay's thread: each new
+		/// screenshot disposes the one before.
+		/// </summary>
+		public Bitmap Screenshot()
+		{
+			return Do(() => new Bitmap(Get<PictureBox>("pictureBox1").Image));
+		}
+
+		/// <summary>
+		/// The screenshot object itself, to tell when a new one takes its place.
+		/// </summary>
+		public Image ScreenshotShown()
 		{
 			return Do(() => Get<PictureBox>("pictureBox1").Image);
 		}

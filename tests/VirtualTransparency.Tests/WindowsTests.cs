@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -37,18 +38,19 @@ namespace VirtualTransparency.Tests
 			{
 				overlay.Drag(1, line);
 				Form window = ShowWindow(overlay, Color.Lime);
+				Image before = overlay.ScreenshotShown();
 				overlay.Click("menuContext1Refresh");
+				//the screenshot replaced is disposed
+				Assert.Throws<ArgumentException>(() => before.Width);
 				Image screenshot = overlay.Screenshot();
 				Rectangle place = overlay.Do(() => window.Bounds);
 				Overlay.AssertColor(Color.Lime, screenshot, place.X + 20, place.Y + 20);
 				Overlay.AssertColor(Color.White, screenshot, 200, 300);
 
 				overlay.Activate();
-				screenshot = overlay.Screenshot();
 				overlay.Do(() => window.BackColor = Color.Red);
 				Overlay.Xdotool("key ctrl+r");
-				Overlay.WaitFor(() => overlay.Screenshot() != screenshot);
-				Overlay.AssertColor(Color.Red, overlay.Screenshot(), place.X + 20, place.Y + 20);
+				Overlay.WaitFor(() => overlay.Screenshot().GetPixel(place.X + 20, place.Y + 20).ToArgb() == Color.Red.ToArgb());
 			}
 		}
 
@@ -111,11 +113,11 @@ namespace VirtualTransparency.Tests
 		{
 			using(Overlay overlay = new Overlay())
 			{
-				Image screenshot = overlay.Screenshot();
+				Image screenshot = overlay.ScreenshotShown();
 				overlay.Click("menuContext1About");
 				Assert.IsType<Form3>(overlay.Dialog("About..."));
 				overlay.Answer("About...", "OK");
-				Overlay.WaitFor(() => overlay.Screenshot() != screenshot);
+				Overlay.WaitFor(() => overlay.ScreenshotShown() != screenshot);
 				//the desktop, without the dialog that stood in the middle
 				Overlay.AssertColor(Color.White, overlay.Screenshot(), 512, 384);
 			}
