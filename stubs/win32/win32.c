@@ -44,6 +44,8 @@ struct hotkey
 	KeyCode code;
 };
 static struct hotkey hotkeys[MAX_HOTKEYS];
+static int hotkey_count;
+static int listening;
 
 /* a screen DC is the graphics of a 1x1 bitmap of its own, freed with it by DeleteDC */
 struct dc
@@ -52,8 +54,6 @@ struct dc
 	struct dc *next;
 };
 static struct dc *dcs;
-static int hotkey_count;
-static int listening;
 
 /* the grabs also hold with Caps Lock and Num Lock on */
 static const unsigned int lock_masks[] = { 0, LockMask, Mod2Mask, LockMask | Mod2Mask };
