@@ -494,7 +494,7 @@ namespace VirtualTransparency
 
 
 			//register hot key
-			RegisterHotKey(this.Handle, 1027, KeyModifiers.Alt | KeyModifiers.Control,Keys.V).ToString();
+			RegisterHotKey(this.Handle, 1027, KeyModifiers.Alt | KeyModifiers.Control,Keys.V);
 
 			//load the virtual transparency image
 			this.pictureBox2.Image = Image.FromFile(System.IO.Path.Combine(Application.StartupPath, "VTbrand.bmp"));
