@@ -144,7 +144,6 @@ namespace VirtualTransparency
 			//
 			// Required for Windows Form Designer support
 			//
-			components = null;
 			rightMouseButtonDown = false;
 			InitializeComponent();
 
